@@ -206,7 +206,7 @@ namespace Norvavia.NDI
             _videoFrame = new VideoFrame(_width, _height, _aspectRatio, _frameRateNumerator, _frameRateDenominator, NDIlib.frame_format_type_e.frame_format_type_progressive);
             
             // Register the bitmap to Graphics layer.
-            _bitmap     = new Bitmap(_videoFrame.Width, _videoFrame.Height, _videoFrame.Stride, System.Drawing.Imaging.PixelFormat.Format32bppArgb, _videoFrame.BufferPtr);
+            _bitmap     = new Bitmap(_videoFrame.Width, _videoFrame.Height, _videoFrame.Stride, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, _videoFrame.BufferPtr);
             _graphics   = Graphics.FromImage(_bitmap);
 
             // create and setup the thread.
@@ -316,7 +316,7 @@ namespace Norvavia.NDI
             // Copies a strip from the screen starting at screen x=170 into the frame's left edge,
             // 1570 pixels wide and as tall as the bitmap; pixels right of that strip keep whatever
             // the buffer already held.
-            _graphics.CopyFromScreen(0, 0, 170, 0, new Size(1570, _bitmap.Height));
+            _graphics.CopyFromScreen(170, 0, 0, 0, new Size(1570, _bitmap.Height));
             _sendInstance.Send(_videoFrame);
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -158,6 +159,28 @@ namespace Norvavia.NDI.Tests
                 long frames = bytes / (64 * 36 * 4);
                 // 2 fps over 3 s: the first frame at once, then one each 500 ms.
                 Assert.InRange(frames, 1, 8);
+            }
+            finally
+            {
+                sendThread.Stop();
+            }
+        }
+
+        [Fact]
+        public void FrameHoldsScreenStripFromX170AtLeftEdge()
+        {
+            var sendThread = new SendThread();
+            sendThread.Start();
+            try
+            {
+                byte[] frame;
+                using (var receiver = Connect())
+                    frame = ReceiveFrame(receiver, sendThread);
+
+                // Captured screen pixels are opaque; the rest of a new frame stays zero.
+                var expected = Enumerable.Repeat((byte)255, 1570).Concat(Enumerable.Repeat((byte)0, 350)).ToArray();
+                for (int y = 0; y < 1080; y++)
+                    Assert.Equal(expected, Enumerable.Range(0, 1920).Select(x => frame[(y * 1920 + x) * 4 + 3]).ToArray());
             }
             finally
             {
