@@ -54,6 +54,7 @@ namespace NewTek.NDI
         readonly string _sourceName;
         readonly TcpListener _listener;
         readonly List<TcpClient> _receivers = new List<TcpClient>();
+        byte[] _data = new byte[0];
 
         public Sender(string sourceName, bool clockVideo = true, bool clockAudio = false, string failover = null, string groups = null)
         {
@@ -82,9 +83,10 @@ namespace NewTek.NDI
 
         public void Send(VideoFrame frame)
         {
-            byte[] data = new byte[frame.Stride * frame.Height];
-            Marshal.Copy(frame.BufferPtr, data, 0, data.Length);
-            _receivers.RemoveAll(c => !Write(c, data) && Drop(c));
+            if (_data.Length != frame.Stride * frame.Height)
+                _data = new byte[frame.Stride * frame.Height];
+            Marshal.Copy(frame.BufferPtr, _data, 0, _data.Length);
+            _receivers.RemoveAll(c => !Write(c, _data) && Drop(c));
         }
 
         public void Dispose()
