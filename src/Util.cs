@@ -261,7 +261,16 @@ namespace Norvavia.NDI
                     long tickStartUs = Clock.Instance.GetTickUs();
 
                     // 画像を送信する
-                    SendImage();
+                    try
+                    {
+                        SendImage();
+                    }
+                    catch (Exception e)
+                    {
+                        // A capture or send that fails, as while the screen is locked, loses this
+                        // frame only: the message is written and the next frame is tried on time.
+                        Console.WriteLine(e.Message);
+                    }
 
                     // 画像送信終了
                     long tickFinishUs = Clock.Instance.GetTickUs();
@@ -292,8 +301,8 @@ namespace Norvavia.NDI
             }
             catch(Exception e)
             {
-                // Any exception ends the thread with only the message written; Stop still joins it
-                // normally.
+                // Any other exception ends the thread with only the message written; Stop still
+                // joins it normally.
                 Console.WriteLine(e.Message);
             }
         }

@@ -167,6 +167,40 @@ namespace Norvavia.NDI.Tests
         }
 
         [Fact]
+        public void TriesNextFrameAfterCaptureFails()
+        {
+            // Capture throws on an 8-bit screen. Mono opens the display once per AppDomain, so a new
+            // domain captures from its own 8-bit Xvfb.
+            var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1920x1080x8") { UseShellExecute = false, RedirectStandardOutput = true });
+            var display = Environment.GetEnvironmentVariable("DISPLAY");
+            var domain = AppDomain.CreateDomain("8-bit screen", null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(typeof(SendThread).Assembly.Location) });
+            try
+            {
+                Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
+                domain.DoCallBack(SendWhileCaptureFails);
+                Assert.True((int)domain.GetData("failures") > 1);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                Environment.SetEnvironmentVariable("DISPLAY", display);
+                xvfb.Kill();
+            }
+        }
+
+        static void SendWhileCaptureFails()
+        {
+            var output = new StringWriter();
+            Console.SetOut(output);
+            var sendThread = new SendThread { Width = 64, Height = 36, RefreshFPS = 10 };
+            sendThread.Start();
+            using (var receiver = new TcpClient("127.0.0.1", int.Parse(Environment.GetEnvironmentVariable("NDI_PORT"))))
+                Thread.Sleep(1000);
+            sendThread.Stop();
+            AppDomain.CurrentDomain.SetData("failures", output.ToString().Split('\n').Count(line => line.Contains("depth not supported")));
+        }
+
+        [Fact]
         public void FrameHoldsScreenStripFromX170AtLeftEdge()
         {
             var sendThread = new SendThread();
