@@ -289,8 +289,8 @@ namespace Norvavia.NDI
                     {
                         // 画像を送信するまでの時刻
                         timeout = (int)((
-                                  tickStartUs + 1000.0f / RefreshFPS * 1000.0f - tickFinishUs
-                                  ) / 1000.0f);
+                                  tickStartUs + 1000.0 / RefreshFPS * 1000.0 - tickFinishUs
+                                  ) / 1000.0);
 
                         // A send slower than the period gives a negative wait, which WaitOne would
                         // reject; clamping to zero sends the next frame at once.
