@@ -71,6 +71,8 @@ namespace NewTek.NDI
             while (_listener.Pending())
             {
                 TcpClient client = _listener.AcceptTcpClient();
+                // A receiver that stops reading is dropped after a second instead of blocking Send.
+                client.SendTimeout = 1000;
                 if (Write(client, System.Text.Encoding.UTF8.GetBytes(_sourceName + "\n")))
                     _receivers.Add(client);
                 else
