@@ -13,7 +13,7 @@ namespace Norvavia.NDI
         [DllImport("kernel32.dll")]
         private static extern short QueryPerformanceCounter(ref long x);
 
-        /// <summary>QueryPerformanceFrequecny</summary>
+        /// <summary>QueryPerformanceFrequency</summary>
         [DllImport("kernel32.dll")]
         private static extern short QueryPerformanceFrequency(ref long x);
 
